@@ -277,7 +277,7 @@ namespace FMTestARMDotNET
             {
                 // Checks addresses 0 through 4095 inclusive, the first 4 KB of flash.
                 BlankCheckResult result = FlashMagicCortex.BlankCheck(0, 4095);
-                if (result.Status == BlankCheckStatus.Blank)
+                if (result.Status == BlankCheckStatus.BLANK)
                     MessageBox.Show("First flash block is blank", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
                     MessageBox.Show(String.Format("Not blank at 0x{0:X}", result.FirstNonBlankAddress), Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -1,0 +1,8 @@
+namespace FlashMagicARMCANNET
+{
+    public struct BootVectorStatusByte
+    {
+        public uint BootVector;
+        public byte StatusByte;
+    }
+}

@@ -1,0 +1,8 @@
+namespace FlashMagicARMCANNET
+{
+    public enum DebugModes
+    {
+        Disable = 0,
+        Enable = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace FlashMagicARMCANNET
+{
+    public enum Devices
+    {
+        LPC1785 = 1
+    }
+}
