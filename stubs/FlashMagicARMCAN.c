@@ -23,7 +23,7 @@
  *   The CRC is CRC-32 over the bytes; the MISR is the 128-bit flash signature over 16-byte words.
  * - the raw serial link is a loopback: what RawTransmit sends, RawReceive gets back.
  * - with the debug mode on, every call that returns a results block is logged to the given file.
- * End addresses are inclusive. JIT modules are not simulated.
+ * End addresses are inclusive. JIT modules and production tasks are not simulated.
  */
 #include <stdarg.h>
 #include <stdint.h>
