@@ -76,6 +76,15 @@ namespace DriveUpdateTests
             FlashMagic FM = new FlashMagic();
             Assert.NotEqual("", FM.Version());
             Assert.StartsWith(FM.Version(), FM.LongVersion());
+
+            // The results block is the native library's own: reading it takes no memory that
+            // stays behind, so many calls leave the process no larger.
+            System.Diagnostics.Process Self = System.Diagnostics.Process.GetCurrentProcess();
+            long Before = Self.PrivateMemorySize64;
+            for (int i = 0; i < 100000; i++)
+                FM.Version();
+            Self.Refresh();
+            Assert.True(Self.PrivateMemorySize64 - Before < 10000000);
         }
 
         [Fact]

@@ -253,7 +253,7 @@ namespace FlashMagicARMCANNET
 
         public string Version()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Version */
             ptr = fm_version();
@@ -275,7 +275,7 @@ namespace FlashMagicARMCANNET
 
         public string LongVersion()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Version */
             ptr = fm_longversion();
@@ -294,7 +294,7 @@ namespace FlashMagicARMCANNET
         public int Connect(CANOptions Options)
         {
             IntPtr optionsptr = Marshal.AllocHGlobal(Marshal.SizeOf(Options));
-            IntPtr resultsptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr resultsptr;
 
             // The options are copied into unmanaged memory because fm_connect takes a raw pointer.
             // The size is passed with it, so the native side receives the exact marshalled struct
@@ -355,7 +355,7 @@ namespace FlashMagicARMCANNET
 
         public void SelectDevice(Devices Device, uint FlashBank)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Select a device */
             ptr = fm_select_device(Device, FlashBank);
@@ -371,7 +371,7 @@ namespace FlashMagicARMCANNET
 
         public string ReadSignature()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read the device signature */
             ptr = fm_read_signature();
@@ -389,7 +389,7 @@ namespace FlashMagicARMCANNET
 
         public void Erase(EraseTypes Mode, int[] Blocks, int ProtectISP, PROGRESSFUNC Progress, Object CallbackParam, string Path) 
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Erase the device */
             ProgressCallbackHandler = Progress;
@@ -412,7 +412,7 @@ namespace FlashMagicARMCANNET
 
         public void Program(string Path, int Checksums, int Fill, byte FillByte, int ProtectISP, string JITCmd, string JITOptions, int JITTimeout, ProgrammingFinishingOptions FinishOpt, ProgrammingOptions Options, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program the device */
             ProgressCallbackHandler = Progress;
@@ -431,7 +431,7 @@ namespace FlashMagicARMCANNET
 
         public void Program2(string Path, int Checksums, int Fill, byte FillByte, int ProtectISP, ProductionTask[] Tasks, ProgrammingFinishingOptions FinishOpt, ProgrammingOptions Options, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
             // The count is taken from the array itself, so it can never disagree with Tasks. A
             // null Tasks gives a count of 0 and is marshalled as a null pointer.
             int TaskCount = 0;
@@ -458,7 +458,7 @@ namespace FlashMagicARMCANNET
 
         public void Verify(string Path, int IgnoreChecksumLocs, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Verify the device */
             ProgressCallbackHandler = Progress;
@@ -480,7 +480,7 @@ namespace FlashMagicARMCANNET
             // Only the first 96 of the 128 data bytes are used. Each byte is widened to an int, so
             // every element is in the range 0 to 255.
             int[] Ret = new int[96];
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read the security bits */
             ptr = fm_read_security_bits();
@@ -503,7 +503,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramSecurityBits(int[] Bits)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program the security bits */
             ptr = fm_program_security_bits(Bits);
@@ -519,7 +519,7 @@ namespace FlashMagicARMCANNET
 
         public BlankCheckResult BlankCheck(uint Start, uint End)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Blank Check */
             ptr = fm_blank_check(Start, End);
@@ -554,7 +554,7 @@ namespace FlashMagicARMCANNET
 
         public void ReadData(uint Start, uint End, string Path, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read Data */
             ProgressCallbackHandler = Progress;
@@ -572,7 +572,7 @@ namespace FlashMagicARMCANNET
 
         public BootVectorStatusByte ReadBootVectorStatusByte()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
             BootVectorStatusByte Ret = new BootVectorStatusByte();
 
             /* Read Boot Vector and Status Byte */
@@ -596,7 +596,7 @@ namespace FlashMagicARMCANNET
 
         public void EraseBootVectorStatusByte()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             ptr = fm_erase_boot_vector_status_byte();
 
@@ -611,7 +611,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramBootVector(uint Value)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             // The uint is cast to int for the native signature. In the default unchecked context,
             // values above int.MaxValue keep their bit pattern and arrive as negative ints.
@@ -628,7 +628,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramStatusByte(byte Value)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             ptr = fm_program_status_byte(Value);
 
@@ -643,7 +643,7 @@ namespace FlashMagicARMCANNET
 
         public void ReadDataToBuffer(uint Start, uint End, byte[] Buffer, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read Data */
             ProgressCallbackHandler = Progress;
@@ -663,7 +663,7 @@ namespace FlashMagicARMCANNET
 
         public void Reset(ResetTypes Type, uint Address, ResetOptions Options, ushort CloseDelay)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             // Options fill the low 16 bits and CloseDelay the high 16. For example, Options = 1
             // and CloseDelay = 500 give (500 << 16) + 1 = 0x01F40001. Options must fit in 16 bits,
@@ -684,7 +684,7 @@ namespace FlashMagicARMCANNET
 
         public void SelectDebugMode(DebugModes Mode, string Path)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Select Debug Mode */
             ptr = fm_select_debug_mode(Mode, Path);
@@ -700,7 +700,7 @@ namespace FlashMagicARMCANNET
 
         public void StartBootloader(string ComPortName, int Baudrate, string Command, int HalfDuplex, int Brk, Interfaces InterfaceType)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Start Bootloader */
             ptr = fm_start_bootloader(ComPortName, Baudrate, Command, HalfDuplex, Brk, (int)InterfaceType);
@@ -716,7 +716,7 @@ namespace FlashMagicARMCANNET
 
         public byte ReadClocksBit()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read Clocks Bit */
             ptr = fm_read_clocks_bit();
@@ -735,7 +735,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramClocksBit()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program Clocks Bit */
             ptr = fm_program_clocks_bit();
@@ -751,7 +751,7 @@ namespace FlashMagicARMCANNET
 
         public uint ReadConfiguration()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read Configuration */
             ptr = fm_read_configuration();
@@ -771,7 +771,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramConfiguration(uint Configuration)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program Configuration */
             ptr = fm_program_configuration(Configuration);
@@ -787,7 +787,7 @@ namespace FlashMagicARMCANNET
 
         public void ClearConfigurationProtection()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Clear Configuration Protection */
             ptr = fm_clear_configuration_protection();
@@ -803,7 +803,7 @@ namespace FlashMagicARMCANNET
 
         public void ErasePages(int[] Pages, int ProtectISP, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* ERase Pages */
             ProgressCallbackHandler = Progress;
@@ -822,7 +822,7 @@ namespace FlashMagicARMCANNET
 
         public uint ReadCRC(uint Block)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read CRC */
             ptr = fm_read_crc(Block);
@@ -846,7 +846,7 @@ namespace FlashMagicARMCANNET
         /// </summary>
         public uint ReadCRC()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read CRC */
             ptr = fm_read_crc(Convert.ToUInt32(EraseTypes.DEVICE));
@@ -864,7 +864,7 @@ namespace FlashMagicARMCANNET
 
         public byte[] ReadMISR(uint Block)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
             // The MISR result is returned as the first 16 data bytes, copied in order without any
             // reordering.
             byte[] Ret = new Byte[16];
@@ -894,7 +894,7 @@ namespace FlashMagicARMCANNET
         /// </summary>
         public byte[] ReadMISR()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
             byte[] Ret = new Byte[16];
 
             /* Read MISR */
@@ -918,7 +918,7 @@ namespace FlashMagicARMCANNET
 
         public void CancelAutobaud()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Cancel Autobaud */
             ptr = fm_cancelautobaud();
@@ -934,7 +934,7 @@ namespace FlashMagicARMCANNET
 
         public void SetPassword(byte[] Password, int PasswordLength)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Set Password */
             ptr = fm_set_password(Password, PasswordLength);
@@ -959,7 +959,7 @@ namespace FlashMagicARMCANNET
 
         public void ResetPassword()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Reset Password */
             ptr = fm_reset_password();
@@ -975,7 +975,7 @@ namespace FlashMagicARMCANNET
 
         public void VerifyPassword(byte[] Password, int PasswordLength)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Verify Password */
             ptr = fm_verify_password(Password, PasswordLength);
@@ -1006,7 +1006,7 @@ namespace FlashMagicARMCANNET
         public void EnableSoftICE()
         {
             /* Enable SoftICE */
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             ptr = fm_enable_softice();
 
@@ -1021,7 +1021,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramAdditionalSecurityBits(int[] Bits)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program Additional Security Bits */
             ptr = fm_program_addl_security_bits(Bits);
@@ -1037,7 +1037,7 @@ namespace FlashMagicARMCANNET
 
         public void EraseAdditionalSecurityBits()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Erase Additional Security Bits */
             ptr = fm_erase_addl_security_bits();
@@ -1053,7 +1053,7 @@ namespace FlashMagicARMCANNET
 
         public int[] ReadAdditionalSecurityBits()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
             // Only the first three data bytes are read here, each widened to an int.
             int[] Ret = new int[3];
 
@@ -1078,7 +1078,7 @@ namespace FlashMagicARMCANNET
 
         public void UpdateBootloader(string Path, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Update Bootloader */
             ProgressCallbackHandler = Progress;
@@ -1096,7 +1096,7 @@ namespace FlashMagicARMCANNET
 
         public void RawConnect(string ComPortName, int Baudrate, RawHardwareConfigurations Configuration, Interfaces InterfaceType)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Raw Connect */
             ptr = fm_raw_connect(ComPortName, Baudrate, Configuration, (int)InterfaceType);
@@ -1112,7 +1112,7 @@ namespace FlashMagicARMCANNET
 
         public void RawDisconnect()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Raw Disconnect */
             ptr = fm_raw_disconnect();
@@ -1128,7 +1128,7 @@ namespace FlashMagicARMCANNET
 
         public void RawTransmit(byte[] Buffer, uint BytesToWrite)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Raw Transmit */
             ptr = fm_raw_transmit(Buffer, BytesToWrite);
@@ -1148,7 +1148,7 @@ namespace FlashMagicARMCANNET
         /// </summary>
         public void RawReceive(byte[] Buffer, uint BytesToRead, out uint BytesRead)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Raw Receive */
             ptr = fm_raw_receive(Buffer, BytesToRead, out BytesRead);
@@ -1166,7 +1166,7 @@ namespace FlashMagicARMCANNET
 
         public void RawCancelReceive()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Raw Cancel Receive */
             ptr = fm_raw_cancelreceive();
@@ -1182,7 +1182,7 @@ namespace FlashMagicARMCANNET
 
         public string BootloaderVersion()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read Bootloader Version */
             ptr = fm_bootloader_version();
@@ -1200,7 +1200,7 @@ namespace FlashMagicARMCANNET
 
         public string SerialNumber()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read Serial Number */
             ptr = fm_serial_number();
@@ -1220,7 +1220,7 @@ namespace FlashMagicARMCANNET
         {
             // Uses the same 96-byte layout as ReadSecurityBits, read from the first 96 data bytes.
             int[] Ret = new int[96];
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read the security bits */
             ptr = fm_read_eeprom_security_bits();
@@ -1243,7 +1243,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramEEPROMSecurityBits(int[] Bits)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program the EEPROM Security Bits */
             ptr = fm_program_eeprom_security_bits(Bits);
@@ -1259,7 +1259,7 @@ namespace FlashMagicARMCANNET
 
         public void EraseEEPROMPages(int[] Pages, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Erase Pages */
             ProgressCallbackHandler = Progress;
@@ -1278,7 +1278,7 @@ namespace FlashMagicARMCANNET
 
         public uint ReadEEPROMCRC(uint Page)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read CRC */
             ptr = fm_read_eeprom_crc(Page);
@@ -1297,7 +1297,7 @@ namespace FlashMagicARMCANNET
 
         public void ProgramEEPROM(string Path, int Checksums, int Fill, byte FillByte, string JITCmd, string JITOptions, int JITTimeout, PROGRESSFUNC Progress, Object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program the EEPROM */
             ProgressCallbackHandler = Progress;
@@ -1320,7 +1320,7 @@ namespace FlashMagicARMCANNET
         /// </summary>
         public void ActivateFlashBank(uint FlashBank)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Activate Flash Bank */
             ptr = fm_activate_flash_bank((int)FlashBank);
@@ -1340,7 +1340,7 @@ namespace FlashMagicARMCANNET
         /// </summary>
         public void ProgramEEPROMFromBuffer(byte[] Buffer, uint EEPROMAddress, uint Length)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Program EEPROM from Buffer */
             ptr = fm_program_eeprom_from_buffer(Buffer, EEPROMAddress, Length);
@@ -1360,7 +1360,7 @@ namespace FlashMagicARMCANNET
         /// </summary>
         public void ReadEEPROMToBuffer(byte[] Buffer, uint EEPROMAddress, uint Length)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RESULTS)));
+            IntPtr ptr;
 
             /* Read EEPROM into Buffer */
             ptr = fm_read_eeprom_to_buffer(Buffer, EEPROMAddress, Length);

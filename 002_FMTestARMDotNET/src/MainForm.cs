@@ -93,7 +93,7 @@ namespace FMTestARMDotNET
                 pcan.WriteFrame(ResetUID, 4, inmsg.DATA);
                 ShowUID(inmsg.DATA);
             }
-            else if(FileNameTextBox.Text=="")
+            else
             {
                  UIDTextBox.Text = "Already in bootload - UID unavailable";
                  UIDTextBox.Update();
@@ -248,7 +248,11 @@ namespace FMTestARMDotNET
             {
                 MessageBox.Show(Ex.ToString(), Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            FlashMagicCortex.Disconnect();
+            catch (System.IO.IOException Ex)
+            {
+                MessageBox.Show(Ex.ToString(), Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            DisconnectButton_Click(sender, e);
         }
 
         private void ProgramButton_Click(object sender, System.EventArgs e)
